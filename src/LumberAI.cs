@@ -391,7 +391,7 @@ namespace LumberCampMod
 
         private static string VerbFor(Choppable c)
         {
-            if (c.Kind == Choppable.Kinds.Log)
+            if (c.Kind == ChopKind.Log)
             {
                 return "Splitting";
             }
