@@ -53,7 +53,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, null, null, parent);
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            Engine.s_objects.ToArray().SelectMany(go => go.GetComponents<Component>()).OfType<T>().ToArray();
+            Engine.s_objects.Where(go => go.activeInHierarchy).SelectMany(go => go.GetComponents<Component>()).OfType<T>().ToArray();
 
         private static T Clone<T>(T original, Vector3? position, Quaternion? rotation, Transform parent) where T : Object
         {
