@@ -85,10 +85,12 @@ namespace LumberCampMod
 
             try
             {
-                bool worker = RegisterWorker();
-                bool camp = RegisterCamp();
+                // A prefab registered on an earlier raise is not cloned again, since Jotunn refuses a
+                // name already taken.
+                bool worker = ZNetScene.instance.GetPrefab(WorkerPrefabName) != null || RegisterWorker();
+                bool camp = ZNetScene.instance.GetPrefab(CampPrefabName) != null || RegisterCamp();
                 // Both must succeed. If either fails, the handler stays subscribed and the next
-                // raise tries again, even though one prefab may already be registered.
+                // raise tries again.
                 m_registered = worker && camp;
             }
             catch (System.Exception e)
