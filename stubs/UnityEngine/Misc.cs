@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None, Escape, E, Return, Space, Tab }
+    public enum KeyCode { None, Escape }
 
     public static class Input
     {
@@ -57,12 +57,6 @@ namespace UnityEngine
             m_pixels = (Color[])colors.Clone();
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
-            return m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
@@ -97,9 +91,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
 }

@@ -321,7 +321,6 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             Input.BeginFrame();
             MonoBehaviour[] live = s_behaviours.ToArray();
             foreach (MonoBehaviour b in live)
@@ -357,7 +356,6 @@ namespace UnityEngine
             s_pendingDestroy.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
-            Time.frameCount = 0;
             Random.InitState(12345);
             Input.EndFrame();
         }
@@ -443,6 +441,5 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 }

@@ -124,8 +124,6 @@ namespace UnityEngine
 
         public static int NameToLayer(string name) => System.Array.IndexOf(s_layers, name);
 
-        public static string LayerToName(int layer) => s_layers[layer] ?? string.Empty;
-
         public static int GetMask(params string[] names)
         {
             int mask = 0;
@@ -184,18 +182,5 @@ namespace UnityEngine
             float maxDistance = Mathf.Infinity, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCastNonAlloc(origin, 0f, direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = new RaycastHit[64];
-            int count = RaycastNonAlloc(origin, direction, hits, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = default;
-            for (int i = 0; i < count; i++)
-            {
-                if (hitInfo.collider == null || hits[i].distance < hitInfo.distance) hitInfo = hits[i];
-            }
-            return hitInfo.collider != null;
-        }
     }
 }

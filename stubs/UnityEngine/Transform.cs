@@ -36,12 +36,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value); }
 
-        public Transform root => m_parent == null ? this : m_parent.root;
-
-        public int childCount => m_children.Count;
-
-        public Transform GetChild(int index) => m_children[index];
-
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         public void SetParent(Transform parent, bool worldPositionStays = true)
@@ -64,15 +58,6 @@ namespace UnityEngine
             m_parent?.m_children.Remove(this);
             m_parent = parent;
             parent?.m_children.Add(this);
-        }
-
-        public Transform Find(string name)
-        {
-            foreach (Transform child in m_children)
-            {
-                if (child.name == name) return child;
-            }
-            return null;
         }
 
         public void LookAt(Vector3 point) => rotation = Quaternion.LookRotation(point - position);
