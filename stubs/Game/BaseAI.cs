@@ -75,8 +75,6 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
-    public bool m_fleeIfLowHealth;
 }
 
 public class NpcTalk : MonoBehaviour

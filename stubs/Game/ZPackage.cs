@@ -1,6 +1,5 @@
 // Stand-in for the game's ZPackage: values written to and read back from a byte array.
 using System.IO;
-using UnityEngine;
 
 public class ZPackage
 {
@@ -21,31 +20,12 @@ public class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? string.Empty);
 
-    public void Write(Vector3 data)
-    {
-        m_writer.Write(data.x);
-        m_writer.Write(data.y);
-        m_writer.Write(data.z);
-    }
-
-    public void Write(byte[] data)
-    {
-        m_writer.Write(data.Length);
-        m_writer.Write(data);
-    }
-
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public byte[] GetArray()
     {
