@@ -86,6 +86,16 @@ namespace LumberCampTests
         }
 
         [Fact]
+        public void Work_AJobThatWillNotFinishIsPutAside()
+        {
+            LumberCampConfig.DebugLogging.Value = true;
+            Spawn("Beech_Stub", 6f, 4f).GetComponent<Destructible>().m_health = 1e9f;
+            Step(95f);
+            Assert.Contains(Log, l => l.Contains("could not finish target") && l.Contains("ignoring it for 120s"));
+            Assert.Equal("Nothing left to cut", m_worker.Status);
+        }
+
+        [Fact]
         public void Pickup_TakesOnlyTreeDropsUnlessTold_AndAFullBagWithNoChestGoesHome()
         {
             GameObject stone = Spawn("Stone", 5f, 5f);
