@@ -79,4 +79,18 @@ namespace LumberCampTests
 
         protected static T[] Live<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsOfType<T>();
     }
+
+    // A camp built at the origin, with the lumberjack it hired at work.
+    public abstract class CampTest : GameTest
+    {
+        protected readonly LumberCamp Camp;
+        protected readonly LumberWorker Worker;
+
+        protected CampTest()
+        {
+            Camp = PlaceCamp(Vector3.zero);
+            Worker = Camp.Workers().Single();
+            Step(0.5f);
+        }
+    }
 }

@@ -7,15 +7,8 @@ using Xunit;
 
 namespace LumberCampTests
 {
-    public class PanelTests : GameTest
+    public class PanelTests : CampTest
     {
-        private readonly LumberCamp m_camp;
-
-        public PanelTests()
-        {
-            m_camp = PlaceCamp(Vector3.zero);
-        }
-
         private static Text Label(string text) =>
             GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Single(t => t.text == text);
 
@@ -30,14 +23,14 @@ namespace LumberCampTests
         public void HoverAndUse_ShowTheCampAndOpenThePanel_NotOnAHeldKey()
         {
             Assert.Equal("Lumber Camp\nWorking · Lumberjacks: 1 · Chests: 0 · Radius: 40 m\n[<color=yellow><b>E</b></color>] Open camp",
-                m_camp.GetHoverText());
-            Player.Interact(m_camp.gameObject, true, false);
+                Camp.GetHoverText());
+            Player.Interact(Camp.gameObject, true, false);
             Assert.Null(CampPanel.Current);
 
-            Player.Interact(m_camp.gameObject, false, false);
-            Assert.Same(m_camp, CampPanel.Current);
+            Player.Interact(Camp.gameObject, false, false);
+            Assert.Same(Camp, CampPanel.Current);
             Assert.True(GUIManager.InputBlocked);
-            Assert.Equal(m_camp.StatusSummary(), StatusText);
+            Assert.Equal(Camp.StatusSummary(), StatusText);
             Assert.Equal("Radius: 40 m", Label("Radius: 40 m").text);
         }
 
@@ -45,7 +38,7 @@ namespace LumberCampTests
         public void Headless_TheCampOpensNoPanel()
         {
             GUIManager.Headless = true;
-            Assert.True(m_camp.Interact(Player, false, false));
+            Assert.True(Camp.Interact(Player, false, false));
             Assert.Null(CampPanel.Current);
             Assert.False(GUIManager.InputBlocked);
             GUIManager.Headless = false;
@@ -54,49 +47,49 @@ namespace LumberCampTests
         [Fact]
         public void Controls_EachChangeTheCampThroughItsRequest()
         {
-            Player.Interact(m_camp.gameObject, false, false);
+            Player.Interact(Camp.gameObject, false, false);
 
             Press("Pause work");
-            Assert.True(m_camp.Paused);
+            Assert.True(Camp.Paused);
             Step(0.6f);
             Press("Resume work");
-            Assert.False(m_camp.Paused);
+            Assert.False(Camp.Paused);
 
             Press("Hire a lumberjack");
-            Assert.Equal(2, m_camp.WorkerCount);
+            Assert.Equal(2, Camp.WorkerCount);
             Press("Hire a lumberjack");
             Assert.Equal("This camp employs at most 2 lumberjacks", Player.m_messages.Last());
             Press("Send one home");
-            Assert.Equal(1, m_camp.WorkerCount);
+            Assert.Equal(1, Camp.WorkerCount);
             Assert.Equal("Lumberjack sent home (1 left). It dropped what it carried.", Player.m_messages.Last());
 
-            int request = m_camp.DepositRequest;
+            int request = Camp.DepositRequest;
             Press("Store wood now");
-            Assert.Equal(request + 1, m_camp.DepositRequest);
+            Assert.Equal(request + 1, Camp.DepositRequest);
 
             Press("Add nearest chest");
             Assert.Equal("No unassigned chest within 20 m of the camp", Player.m_messages.Last());
             PlaceChest(new Vector3(-14f, 0f, -16f));
             Container near = PlaceChest(new Vector3(4f, 0f, 3f));
             Press("Add nearest chest");
-            Assert.Equal(near.transform.position, m_camp.ChestPositions().Single());
+            Assert.Equal(near.transform.position, Camp.ChestPositions().Single());
             Press("Add nearest chest");
             Assert.Equal("No unassigned chest within 20 m of the camp", Player.m_messages.Last());
             Press("Clear chests");
-            Assert.Equal(0, m_camp.ChestCount);
+            Assert.Equal(0, Camp.ChestCount);
 
             Press("+");
-            Assert.Equal(50f, m_camp.Radius);
+            Assert.Equal(50f, Camp.Radius);
             for (int i = 0; i < 6; i++) Press("-");
-            Assert.Equal(10f, m_camp.Radius);
+            Assert.Equal(10f, Camp.Radius);
             Assert.Equal("Work radius set to 10 m", Player.m_messages.Last());
 
             Toggle(0).Press();
-            Assert.False(m_camp.Replant);
+            Assert.False(Camp.Replant);
             Toggle(1).Press();
-            Assert.False(m_camp.IsFamilyChecked("Beech"));
+            Assert.False(Camp.IsFamilyChecked("Beech"));
             Toggle(1).Press();
-            Assert.True(m_camp.IsFamilyEnabled("Beech"));
+            Assert.True(Camp.IsFamilyEnabled("Beech"));
 
             Press("Close");
             Assert.Null(CampPanel.Current);
@@ -107,18 +100,18 @@ namespace LumberCampTests
         public void Hire_IsRefusedPastTheWorldLimit_AndSendHomeWithNobodyLeft()
         {
             LumberCampConfig.MaxWorkersTotal.Value = 1;
-            m_camp.RequestAddWorker();
+            Camp.RequestAddWorker();
             Assert.Equal("Every lumberjack in the world is already hired", Player.m_messages.Last());
-            m_camp.RequestRemoveWorker();
+            Camp.RequestRemoveWorker();
             Step(0.1f);
-            m_camp.RequestRemoveWorker();
+            Camp.RequestRemoveWorker();
             Assert.Equal("No lumberjack to send home", Player.m_messages.Last());
         }
 
         [Fact]
         public void FamilyToggles_ALockedFamilyIsUntickedGreyedAndNamedInTheNote()
         {
-            Player.Interact(m_camp.gameObject, false, false);
+            Player.Interact(Camp.gameObject, false, false);
             Toggle oak = Toggle(1 + System.Array.IndexOf(TreeFamilies.All, "Oak"));
             Assert.False(oak.isOn);
             Assert.False(oak.interactable);
@@ -138,20 +131,20 @@ namespace LumberCampTests
         {
             // Another window holds input too: each close gives back only the camp panel's block.
             GUIManager.BlockInput(true);
-            Player.Interact(m_camp.gameObject, false, false);
+            Player.Interact(Camp.gameObject, false, false);
             Input.Press(KeyCode.Escape);
             Step(0.1f);
             Assert.Null(CampPanel.Current);
             Assert.True(GUIManager.InputBlocked);
 
-            Player.Interact(m_camp.gameObject, false, false);
+            Player.Interact(Camp.gameObject, false, false);
             Player.transform.position = new Vector3(0f, 0f, 13f);
             Step(0.1f);
             Assert.Null(CampPanel.Current);
 
             Player.transform.position = new Vector3(0f, 0f, -5f);
-            Player.Interact(m_camp.gameObject, false, false);
-            Player.RemovePiece(m_camp.GetComponent<Piece>());
+            Player.Interact(Camp.gameObject, false, false);
+            Player.RemovePiece(Camp.GetComponent<Piece>());
             Step(0.2f);
             Assert.Null(CampPanel.Current);
             Assert.True(GUIManager.InputBlocked);

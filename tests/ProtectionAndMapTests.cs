@@ -5,18 +5,8 @@ using Xunit;
 
 namespace LumberCampTests
 {
-    public class ProtectionAndMapTests : GameTest
+    public class ProtectionAndMapTests : CampTest
     {
-        private readonly LumberCamp m_camp;
-        private readonly LumberWorker m_worker;
-
-        public ProtectionAndMapTests()
-        {
-            m_camp = PlaceCamp(Vector3.zero);
-            m_worker = m_camp.Workers().Single();
-            Step(0.5f);
-        }
-
         private static float Health(Component c, float unhurt = -1f) => c.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, unhurt);
 
         private HitData Hit(Character attacker)
@@ -32,23 +22,23 @@ namespace LumberCampTests
         public void Lumberjack_TakesNoDamage_AndHisHitsLandOnlyOnTreeMaterial()
         {
             Character dverger = GameHost.Spawn("Dverger", new Vector3(-5f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
-            float full = Health(m_worker);
-            m_worker.Humanoid.Damage(Hit(dverger));
-            m_worker.Humanoid.RPC_Damage(0L, Hit(dverger));
-            Assert.Equal(full, Health(m_worker));
+            float full = Health(Worker);
+            Worker.Humanoid.Damage(Hit(dverger));
+            Worker.Humanoid.RPC_Damage(0L, Hit(dverger));
+            Assert.Equal(full, Health(Worker));
 
             float player = Health(Player);
-            Player.Damage(Hit(m_worker.Humanoid));
+            Player.Damage(Hit(Worker.Humanoid));
             Assert.Equal(player, Health(Player));
             WearNTear bench = Live<CraftingStation>().Single().GetComponent<WearNTear>();
-            bench.Damage(Hit(m_worker.Humanoid));
+            bench.Damage(Hit(Worker.Humanoid));
             Assert.Equal(1000f, Health(bench, 1000f), 0);
             Destructible sapling = GameHost.Spawn("Beech_Sapling", new Vector3(30f, 0f, 30f), Quaternion.identity).GetComponent<Destructible>();
-            sapling.Damage(Hit(m_worker.Humanoid));
+            sapling.Damage(Hit(Worker.Humanoid));
             Assert.True(sapling != null);
 
             Destructible stump = GameHost.Spawn("Beech_Stub", new Vector3(30f, 0f, -30f), Quaternion.identity).GetComponent<Destructible>();
-            stump.Damage(Hit(m_worker.Humanoid));
+            stump.Damage(Hit(Worker.Humanoid));
             Assert.Equal(10f, Health(stump), 0);
             Player.Damage(Hit(dverger));
             Assert.True(Health(Player) < player);
@@ -58,11 +48,11 @@ namespace LumberCampTests
         public void Lumberjack_IsNobodysEnemy_ShowsWhatHeDoes_AndAnItemWithNoIconDrawsAsNone()
         {
             Character dverger = GameHost.Spawn("Dverger", new Vector3(-5f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
-            Assert.False(BaseAI.IsEnemy(m_worker.Humanoid, dverger));
-            Assert.False(BaseAI.IsEnemy(dverger, m_worker.Humanoid));
+            Assert.False(BaseAI.IsEnemy(Worker.Humanoid, dverger));
+            Assert.False(BaseAI.IsEnemy(dverger, Worker.Humanoid));
             Assert.True(BaseAI.IsEnemy(dverger, Player));
 
-            Assert.Equal("Lumberjack\nNothing left to cut", m_worker.Humanoid.GetHoverText());
+            Assert.Equal("Lumberjack\nNothing left to cut", Worker.Humanoid.GetHoverText());
             Assert.Equal(Localization.instance.Localize(dverger.m_name), dverger.GetHoverText());
 
             ItemDrop.ItemData armour = Prefab<ItemDrop>("DvergerArmor").m_itemData;
@@ -76,11 +66,11 @@ namespace LumberCampTests
         [Fact]
         public void Orphan_GoesHomeOnceTheCampHasBeenGoneFor30s_ButWaitsWhileItIsOnlyUnloaded()
         {
-            ZNetScene.instance.Destroy(m_camp.gameObject);
+            ZNetScene.instance.Destroy(Camp.gameObject);
             Step(29f);
-            Assert.Equal("Waiting for its camp", m_worker.Status);
+            Assert.Equal("Waiting for its camp", Worker.Status);
             Step(3f);
-            Assert.True(m_worker == null);
+            Assert.True(Worker == null);
             Assert.Contains("[Info   :LumberCamp] A lumberjack's camp no longer exists; sending it home.", Log);
 
             LumberWorker worker = PlaceCamp(Vector3.zero).Workers().Single();
@@ -102,19 +92,19 @@ namespace LumberCampTests
             Container chest = PlaceChest(new Vector3(4f, 0f, 3f));
             Give(chest.GetInventory(), "DvergerArmor", 1);
             Give(chest.GetInventory(), "Stone", 5);
-            m_camp.RequestAddChest();
-            m_camp.Containers();
+            Camp.RequestAddChest();
+            Camp.Containers();
             Assert.Equal(new[] { "$item_stone" }, chest.GetInventory().GetAllItems().Select(i => i.m_shared.m_name));
             Give(chest.GetInventory(), "DvergerArmor", 1);
-            m_camp.Containers();
+            Camp.Containers();
             Assert.Equal(2, chest.GetInventory().NrOfItems());
         }
 
         [Fact]
         public void MapMarkers_DrawEachLumberjackOnceAsAnArrowTheWayHeFaces_OnlyWhereTheMapShows()
         {
-            m_camp.RequestAddWorker();
-            m_worker.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Camp.RequestAddWorker();
+            Worker.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
             Step(0.5f);
             RectTransform[] arrows = Markers();
             Assert.Equal(2, arrows.Length);
@@ -126,10 +116,10 @@ namespace LumberCampTests
 
             // One only known by his ZDO is drawn where it says; one outside the visible part is not drawn.
             Minimap.instance.m_mode = Minimap.MapMode.Small;
-            Object.Destroy(m_worker.gameObject);
+            Object.Destroy(Worker.gameObject);
             Step(0.5f);
             Assert.Equal(2, Markers().Length);
-            m_camp.Workers().Single().transform.position = new Vector3(400f, 0f, 0f);
+            Camp.Workers().Single().transform.position = new Vector3(400f, 0f, 0f);
             Step(0.2f);
             Assert.Single(Markers());
 

@@ -5,24 +5,14 @@ using Xunit;
 
 namespace LumberCampTests
 {
-    public class WorkTests : GameTest
+    public class WorkTests : CampTest
     {
-        private readonly LumberCamp m_camp;
-        private readonly LumberWorker m_worker;
-
-        public WorkTests()
-        {
-            m_camp = PlaceCamp(Vector3.zero);
-            m_worker = m_camp.Workers().Single();
-            Step(0.5f);
-        }
-
         private static GameObject Spawn(string prefab, float x, float z) => GameHost.Spawn(prefab, new Vector3(x, 0f, z), Quaternion.identity);
 
         private Container AssignedChest()
         {
             Container chest = PlaceChest(new Vector3(4f, 0f, 3f));
-            m_camp.RequestAddChest();
+            Camp.RequestAddChest();
             return chest;
         }
 
@@ -36,10 +26,10 @@ namespace LumberCampTests
             Assert.Empty(Live<TreeLog>());
             Assert.DoesNotContain(Live<Destructible>(), d => d.name.StartsWith("Beech_Stub"));
             Assert.True(Count(chest.GetInventory(), "Wood") > 0);
-            Assert.Equal(0, m_worker.CarriedStacks());
+            Assert.Equal(0, Worker.CarriedStacks());
             Plant sapling = Live<Plant>().Single();
             Assert.True(Utils.DistanceXZ(sapling.transform.position, new Vector3(8f, 0f, 6f)) < 0.5f);
-            Assert.Equal("Nothing left to cut", m_worker.Status);
+            Assert.Equal("Nothing left to cut", Worker.Status);
         }
 
         [Fact]
@@ -47,25 +37,25 @@ namespace LumberCampTests
         {
             GameObject beech = Spawn("Beech1", 8f, 6f);
             GameObject oak = Spawn("Oak1", -6f, 5f);
-            m_camp.RequestSetFamily("Beech", false);
+            Camp.RequestSetFamily("Beech", false);
             Step(20f);
             Assert.True(beech != null && oak != null);
-            Assert.Equal("Nothing left to cut", m_worker.Status);
+            Assert.Equal("Nothing left to cut", Worker.Status);
 
             ZoneSystem.instance.SetGlobalKey("defeated_gdking");
             LumberCampConfig.ToolTier.Value = 1;
             Step(20f);
             Assert.True(oak != null);
 
-            m_camp.RequestSetPaused(true);
-            m_camp.RequestSetFamily("Beech", true);
+            Camp.RequestSetPaused(true);
+            Camp.RequestSetFamily("Beech", true);
             LumberCampConfig.ToolTier.Value = 2;
             Step(20f);
             Assert.True(beech != null && oak != null);
-            Assert.Equal("Paused", m_worker.Status);
-            Assert.True(Utils.DistanceXZ(m_worker.transform.position, m_camp.transform.position) <= 4f);
+            Assert.Equal("Paused", Worker.Status);
+            Assert.True(Utils.DistanceXZ(Worker.transform.position, Camp.transform.position) <= 4f);
 
-            m_camp.RequestSetPaused(false);
+            Camp.RequestSetPaused(false);
             Step(60f);
             Assert.True(beech == null && oak == null);
         }
@@ -74,7 +64,7 @@ namespace LumberCampTests
         public void Work_AfterSwingsThatDoNotLand_TheDirectHitFellsTheTree()
         {
             LumberCampConfig.DebugLogging.Value = true;
-            foreach (ItemDrop.ItemData item in m_worker.Humanoid.GetInventory().GetAllItems().Where(LumberAxe.IsAxe))
+            foreach (ItemDrop.ItemData item in Worker.Humanoid.GetInventory().GetAllItems().Where(LumberAxe.IsAxe))
             {
                 item.m_shared.m_attack.m_attackRange = 0.1f;
                 item.m_shared.m_attack.m_attackRayWidth = 0f;
@@ -92,7 +82,7 @@ namespace LumberCampTests
             Spawn("Beech_Stub", 6f, 4f).GetComponent<Destructible>().m_health = 1e9f;
             Step(95f);
             Assert.Contains(Log, l => l.Contains("could not finish target") && l.Contains("ignoring it for 120s"));
-            Assert.Equal("Nothing left to cut", m_worker.Status);
+            Assert.Equal("Nothing left to cut", Worker.Status);
         }
 
         [Fact]
@@ -104,12 +94,12 @@ namespace LumberCampTests
             LumberCampConfig.PickupOnlyTreeDrops.Value = false;
             Step(10f);
             Assert.True(stone == null);
-            Assert.Equal(1, m_worker.CarriedStacks());
+            Assert.Equal(1, Worker.CarriedStacks());
 
             LumberCampConfig.BagSlots.Value = 1;
             Spawn("Beech1", 8f, 6f);
             Step(10f);
-            Assert.Equal("Bag full and no chest assigned", m_worker.Status);
+            Assert.Equal("Bag full and no chest assigned", Worker.Status);
         }
 
         [Fact]
@@ -118,19 +108,19 @@ namespace LumberCampTests
             Container chest = AssignedChest();
             Spawn("Beech1", 8f, 6f);
             Spawn("Beech1", -8f, 6f);
-            Give(m_worker.Humanoid.GetInventory(), "Resin", 3);
-            m_camp.RequestDepositNow();
+            Give(Worker.Humanoid.GetInventory(), "Resin", 3);
+            Camp.RequestDepositNow();
             Step(0.5f);
-            Assert.Equal("Carrying wood to a chest", m_worker.Status);
+            Assert.Equal("Carrying wood to a chest", Worker.Status);
             chest.SetInUse(true);
             Step(5f);
-            Assert.Equal("Waiting for someone to close the chest", m_worker.Status);
+            Assert.Equal("Waiting for someone to close the chest", Worker.Status);
             Step(30f);
-            Assert.NotEqual("Waiting for someone to close the chest", m_worker.Status);
+            Assert.NotEqual("Waiting for someone to close the chest", Worker.Status);
             Assert.Equal(0, chest.GetInventory().NrOfItems());
 
             chest.SetInUse(false);
-            m_camp.RequestDepositNow();
+            Camp.RequestDepositNow();
             Step(60f);
             Assert.Equal(3, Count(chest.GetInventory(), "Resin"));
         }
@@ -144,13 +134,13 @@ namespace LumberCampTests
             Assert.Empty(Live<Plant>());
             Assert.Contains("[Info   :LumberCamp] Lumberjack cleared a beech stump but carries no Beech seeds to replant it.", Log);
 
-            Give(m_worker.Humanoid.GetInventory(), "BeechSeeds", 2);
+            Give(Worker.Humanoid.GetInventory(), "BeechSeeds", 2);
             Spawn("Beech_Stub", -6f, 4f);
             Step(20f);
             Assert.Single(Live<Plant>());
-            Assert.Equal(1, Count(m_worker.Humanoid.GetInventory(), "BeechSeeds"));
+            Assert.Equal(1, Count(Worker.Humanoid.GetInventory(), "BeechSeeds"));
 
-            m_camp.RequestSetReplant(false);
+            Camp.RequestSetReplant(false);
             Spawn("Beech_Stub", 0f, 8f);
             Step(20f);
             Assert.Single(Live<Plant>());
@@ -159,7 +149,7 @@ namespace LumberCampTests
         [Fact]
         public void Bag_IsSavedWithHim_ComesBackAfterAReload_AndIsDroppedWhenHeIsSentHome()
         {
-            Give(m_worker.Humanoid.GetInventory(), "Resin", 7);
+            Give(Worker.Humanoid.GetInventory(), "Resin", 7);
             Step(1f);
             GameHost.ReloadWorld();
             Step(1f);
@@ -183,20 +173,20 @@ namespace LumberCampTests
         public void Chests_AGoneChestIsPrunedOnlyAfter30sMissingWhileItsAreaIsLoaded()
         {
             Container chest = AssignedChest();
-            Assert.Contains("Chests: 1 assigned, 10 empty slots", m_camp.StatusSummary());
+            Assert.Contains("Chests: 1 assigned, 10 empty slots", Camp.StatusSummary());
             ZNetScene.instance.Destroy(chest.gameObject);
             Player.transform.position = new Vector3(500f, 0f, 0f);
-            for (int i = 0; i < 4; i++) { Step(15f); m_camp.Containers(); }
-            Assert.Equal(1, m_camp.ChestCount);
+            for (int i = 0; i < 4; i++) { Step(15f); Camp.Containers(); }
+            Assert.Equal(1, Camp.ChestCount);
 
             Player.transform.position = new Vector3(0f, 0f, -5f);
-            m_camp.Containers();
+            Camp.Containers();
             Step(29f);
-            m_camp.Containers();
-            Assert.Equal(1, m_camp.ChestCount);
+            Camp.Containers();
+            Assert.Equal(1, Camp.ChestCount);
             Step(2f);
-            m_camp.Containers();
-            Assert.Equal(0, m_camp.ChestCount);
+            Camp.Containers();
+            Assert.Equal(0, Camp.ChestCount);
         }
     }
 }

@@ -94,19 +94,9 @@ namespace UnityEngine
     }
 
     // A mesh is stood in for by its box; a non-convex one answers ClosestPoint from that box too.
-    public class MeshCollider : Collider
+    public class MeshCollider : BoxCollider
     {
         public bool convex;
-        public Vector3 size = Vector3.one;
-
-        public override Bounds bounds => new Bounds(worldCenter, size);
-
-        internal override Vector3 Closest(Vector3 p, float margin)
-        {
-            Bounds b = bounds;
-            b.extents += Vector3.one * margin;
-            return b.ClosestPoint(p);
-        }
     }
 
     public struct LayerMask
