@@ -78,12 +78,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview == null || !m_nview.IsOwner()) return;
-        float damage = hit.m_damage.BodyDamage();
-        if (damage <= 0f) return;
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(ZDOVars.s_health, m_health) - damage;
-        zdo.Set(ZDOVars.s_health, health);
-        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+        if (TreeBase.TakeDamage(m_nview, hit.m_damage.BodyDamage(), m_health)) ZNetScene.instance.Destroy(gameObject);
     }
 
     public virtual bool InAttack() => false;

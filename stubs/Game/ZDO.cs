@@ -89,12 +89,7 @@ public class ZDO
     public void Set(string name, ZDOID value) => Put(name.GetStableHashCode(), value);
     public void Set(int hash, float value) => Put(hash, value);
     public void Set(int hash, int value) => Put(hash, value);
-    public void Set(int hash, long value) => Put(hash, value);
-    public void Set(int hash, bool value) => Put(hash, value ? 1 : 0);
-    public void Set(int hash, string value) => Put(hash, value);
-    public void Set(int hash, Vector3 value) => Put(hash, value);
     public void Set(int hash, byte[] value) => Put(hash, value);
-    public void Set(int hash, ZDOID value) => Put(hash, value);
 
     public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
@@ -106,12 +101,8 @@ public class ZDO
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
-    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
 }
 
 public class ZDOMan
