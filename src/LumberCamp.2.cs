@@ -493,7 +493,8 @@ namespace LumberCampMod
 
             // The sphere uses the larger cleanup radius so logs and stumps out there are found;
             // Add then trims live trees back to the plain radius.
-            int count = Physics.OverlapSphereNonAlloc(center, cleanup, s_colliders, SolidMask, QueryTriggerInteraction.Ignore);
+            Collider[] found = s_colliders;
+            int count = Physics.OverlapSphereNonAlloc(center, cleanup, found, SolidMask, QueryTriggerInteraction.Ignore);
             // OverlapSphereNonAlloc never returns more than the buffer length, so a full buffer is
             // read as possibly overflowed. The larger buffer only helps on the next call; this
             // pass still works from the truncated results.
@@ -510,7 +511,7 @@ namespace LumberCampMod
 
             for (int i = 0; i < count; i++)
             {
-                Collider collider = s_colliders[i];
+                Collider collider = found[i];
                 if (collider == null)
                 {
                     continue;
