@@ -723,7 +723,7 @@ namespace LumberCampMod
         private bool SpawnWorker()
         {
             GameObject prefab = ZNetScene.instance != null
-                ? ZNetScene.instance.GetPrefab("lumbercamp_worker") : null;
+                ? ZNetScene.instance.GetPrefab(LumberCampPlugin.WorkerPrefabName) : null;
             if (prefab == null)
             {
                 LumberCampPlugin.Log.LogError("The lumberjack prefab is not registered; nothing can be hired.");

@@ -149,7 +149,7 @@ namespace LumberCampMod
 
             humanoid.m_name = "$lc_worker";
             humanoid.m_faction = Character.Faction.Players;
-            humanoid.m_group = "lumbercamp";
+            humanoid.m_group = LumberWorker.GroupName;
             humanoid.m_boss = false;
 
             // The melee template is taken from the Humanoid before its weapons are filtered out

@@ -88,7 +88,7 @@ namespace LumberCampMod
         {
             if (m_workerHash == 0)
             {
-                m_workerHash = ("lumbercamp_worker").GetStableHashCode();
+                m_workerHash = LumberCampPlugin.WorkerPrefabName.GetStableHashCode();
             }
 
             List<ZDO>[] sectors = ZDOMan.instance.m_objectsBySector;
