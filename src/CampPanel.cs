@@ -123,26 +123,26 @@ namespace LumberCampMod
 
             // Group the locked families by the boss they are waiting on, so the note holds
             // one sentence per boss.
-            var byBoss = new List<string>();
-            var focuses = new Dictionary<string, List<string>>();
+            var bosses = new List<string>();
+            var familiesByBoss = new Dictionary<string, List<string>>();
             foreach (var pair in locked)
             {
-                List<string> focus;
-                if (!focuses.TryGetValue(pair.Value, out focus))
+                List<string> families;
+                if (!familiesByBoss.TryGetValue(pair.Value, out families))
                 {
-                    focus = new List<string>();
-                    focuses[pair.Value] = focus;
-                    byBoss.Add(pair.Value);
+                    families = new List<string>();
+                    familiesByBoss[pair.Value] = families;
+                    bosses.Add(pair.Value);
                 }
-                focus.Add(pair.Key);
+                families.Add(pair.Key);
             }
 
             var note = new StringBuilder();
-            foreach (string boss in byBoss)
+            foreach (string boss in bosses)
             {
                 if (note.Length > 0) note.Append("  ");
-                var focus = focuses[boss];
-                note.Append(string.Join(", ", focus.ToArray()) + " " + (focus.Count == 1 ? "waits" : "wait") + " on " + boss + ".");
+                var families = familiesByBoss[boss];
+                note.Append(string.Join(", ", families.ToArray()) + " " + (families.Count == 1 ? "waits" : "wait") + " on " + boss + ".");
             }
             return note.ToString();
         }
@@ -220,10 +220,10 @@ namespace LumberCampMod
                 int row = i / 3;
                 rows = Mathf.Max(rows, row + 1);
 
-                float fy = -206f + column * 150f;
-                float fy2 = y - row * 30f;
+                float familyX = -206f + column * 150f;
+                float familyY = y - row * 30f;
                 s_families[family] = AddToggle(parent, TreeFamilies.DisplayName(family),
-                    fy, fy2, on => { if (!s_syncing && Current != null) Current.RequestSetFamily(family, on); });
+                    familyX, familyY, on => { if (!s_syncing && Current != null) Current.RequestSetFamily(family, on); });
             }
             // The cursor moves past every family row, with 4 extra units as a gap before the gate
             // note.

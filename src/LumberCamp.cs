@@ -320,8 +320,8 @@ namespace LumberCampMod
             foreach (string entry in raw.Split(';'))
             {
                 string at = entry;
-                int comma = entry.IndexOf('@');
-                if (comma >= 0) at = entry.Substring(comma + 1);
+                int atSign = entry.IndexOf('@');
+                if (atSign >= 0) at = entry.Substring(atSign + 1);
 
                 string[] parts = at.Split(',');
                 if (parts.Length == 3

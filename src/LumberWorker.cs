@@ -475,18 +475,18 @@ namespace LumberCampMod
                 }
                 // An item with the same name already equipped is treated as a duplicate and is
                 // discarded rather than equipped.
-                bool echo = false;
+                bool duplicate = false;
                 foreach (ItemDrop.ItemData worn in inventory.GetAllItems())
                 {
                     if (worn != item && worn.m_equipped && worn.m_shared != null
                         && worn.m_shared.m_name == item.m_shared.m_name)
                     {
-                        echo = true;
+                        duplicate = true;
                         break;
                     }
                 }
                 // An item that fails to equip also ends up discarded.
-                if (!echo && m_humanoid.EquipItem(item, false))
+                if (!duplicate && m_humanoid.EquipItem(item, false))
                 {
                     continue;
                 }
