@@ -575,7 +575,7 @@ namespace LumberCampMod
             }
 
             // Only switch when she is not already holding it and not mid-attack.
-            if (m_humanoid.GetCurrentWeapon() != axe && !((Character)m_humanoid).InAttack())
+            if (m_humanoid.GetCurrentWeapon() != axe && !m_humanoid.InAttack())
             {
                 m_humanoid.EquipItem(axe, false);
             }
