@@ -886,7 +886,7 @@ namespace LumberCampMod
                 m_worker.SetStatus("Waiting for someone to close the chest");
                 // The wait runs from when the deposit job started, not from arrival, so a long
                 // walk shortens the wait.
-                if (Time.time - m_jobSince > OrphanGraceSeconds)
+                if (Time.time - m_jobSince > 30f)
                 {
                     Blacklist(m_chest.GetInstanceID(), 20f, "chest stayed open");
                     m_chest = null;
@@ -921,7 +921,7 @@ namespace LumberCampMod
             {
                 // The chest filled between the think that picked it and arriving: try another rather than
                 // holding the whole load until somebody empties one.
-                Blacklist(m_chest.GetInstanceID(), OrphanGraceSeconds, "no room in");
+                Blacklist(m_chest.GetInstanceID(), 30f, "no room in");
             }
             else
             {
