@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace LumberCampMod
 {
     /// <summary>
-    /// The camp's ward: one woodpanel, built once with Jotunn's GUIManager so the game's own
+    /// The camp's panel: one woodpanel, built once with Jotunn's GUIManager so the game's own
     /// window frame, buttons, toggles and fonts are reused. It is constructed lazily, and not
     /// at all on a headless server.
     /// </summary>

@@ -230,7 +230,6 @@ namespace LumberCampMod
                 // the pick does not depend on prefab table order.
                 if (!Saplings.TryGetValue(family, out SaplingInfo existing) || existing.SaplingPrefab.Length > prefab.name.Length)
                 {
-                    // Shorter prefab name wins on a family clash ("FirTree" over "Fir_Small", say).
                     Saplings[family] = new SaplingInfo
                     {
                         Family = family,
@@ -613,7 +612,7 @@ namespace LumberCampMod
                 // Drops flagged as placed pieces are decoration and are never picked up.
                 if (drop.m_nview.GetZDO().GetBool(ZDOVars.s_piece, false))
                 {
-                    continue; // items placed as pieces are left alone
+                    continue;
                 }
                 if (treeOnly && !TreeFamilies.IsTreeDrop(drop.m_itemData))
                 {

@@ -790,7 +790,7 @@ namespace LumberCampMod
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-        // ---- The same facts, for the tablet panel ---------------------------
+        // ---- The same facts, for the camp's panel ---------------------------
 
         public string StatusSummary()
         {

@@ -1,6 +1,6 @@
 namespace LumberCampMod
 {
-    /// <summary>Owning tree family and saplings generated for each catalog seed.</summary>
+    /// <summary>The sapling that replants a tree family, and the seed it is planted from.</summary>
     internal class SaplingInfo
     {
         /// <summary>
